@@ -34,7 +34,7 @@ namespace ComDocumentAIKit
         /// </summary>
         private ComDocumentAIHelper(string license):base()
         {
-            if (AddLicense(license) != ComDocumentAIResult.ErrorCode.e_OK)
+            if (AddLicense(license) != ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 AddLicensePath(license);
             }
@@ -43,7 +43,7 @@ namespace ComDocumentAIKit
         public static ComDocumentAIResult.ErrorCode AddLicense(string license)
         {
             int res = sdk_add_license(Encoding.UTF8.GetBytes(license));
-            if (res == (int)ComDocumentAIResult.ErrorCode.e_OK)
+            if (res == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 Logger.Logger.Instance().Info("Add license successfully");
                 // license_state follows only the most recent attempt, so a failed later call
@@ -60,7 +60,7 @@ namespace ComDocumentAIKit
         public static ComDocumentAIResult.ErrorCode AddLicensePath(string license_path)
         {
             int res = sdk_add_license_file(Encoding.UTF8.GetBytes(license_path));
-            if (res == (int)ComDocumentAIResult.ErrorCode.e_OK)
+            if (res == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 Logger.Logger.Instance().Info("Add license successfully");
                 license_state = true;
@@ -173,7 +173,7 @@ namespace ComDocumentAIKit
             // how much it can hold.
             StringBuilder info = new StringBuilder(1024*4);
             err = (ComDocumentAIResult.ErrorCode)sdk_get_model_info(Encoding.UTF8.GetBytes(model_path), info);
-            if (err == ComDocumentAIResult.ErrorCode.e_OK)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 result = info.ToString();
             }else
@@ -191,7 +191,7 @@ namespace ComDocumentAIKit
             // suffix.
             StringBuilder info = new StringBuilder(30);
             err = (ComDocumentAIResult.ErrorCode)sdk_get_version(info);
-            if (err == ComDocumentAIResult.ErrorCode.e_OK)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 result = info.ToString();
                 result = result+".1";//.1 stands for the c# sdk version

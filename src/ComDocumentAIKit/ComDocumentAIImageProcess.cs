@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Runtime.InteropServices;
+using ComDocumentAIKit.NativeSDK;
 
 namespace ComDocumentAIKit
 {
@@ -28,7 +29,7 @@ namespace ComDocumentAIKit
         {
             if (dwpPtr_ != IntPtr.Zero)
             {
-                release_model_object(ref dwpPtr_);
+                ReleaseObject(ref dwpPtr_);
             }
         }
         /// <summary>
@@ -40,18 +41,18 @@ namespace ComDocumentAIKit
         public ComDocumentAIImageProcess(string model)
         {
             err_ = (ComDocumentAIResult.ErrorCode)sdk_image_magic_color_create(Encoding.UTF8.GetBytes(model), out detPtr_);
-            if (err_ != ComDocumentAIResult.ErrorCode.SUCCESS)
+            if (err_ != ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 detPtr_ = IntPtr.Zero;
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to create the magic_color model, you will get an invalid object, please make sure the input model is correct, you can view the model information through the GetModelInfo interface. error code: " + err_.ToString());
+                Logger.Logger.Instance().Warn("Failed to create the magic_color model, you will get an invalid object, please make sure the input model is correct, you can view the model information through the GetModelInfo interface. error code: " + err_.ToString());
             }
             // err_ is overwritten here, so a magic-colour failure is visible only through its log
             // line and the zeroed detPtr_.
             err_ = (ComDocumentAIResult.ErrorCode)sdk_image_dewarp_create(Encoding.UTF8.GetBytes(model), out dwpPtr_);
-            if (err_ != ComDocumentAIResult.ErrorCode.SUCCESS)
+            if (err_ != ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 dwpPtr_ = IntPtr.Zero;
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to create the dewarp model, you will get an invalid object, please make sure the input model is correct, you can view the model information through the GetModelInfo interface. error code: " + err_.ToString());
+                Logger.Logger.Instance().Warn("Failed to create the dewarp model, you will get an invalid object, please make sure the input model is correct, you can view the model information through the GetModelInfo interface. error code: " + err_.ToString());
             }
         }
         /// <summary>
@@ -62,11 +63,11 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ != IntPtr.Zero)
             {
-                release_model_object(ref detPtr_);
+                ReleaseObject(ref detPtr_);
             }
             if (dwpPtr_ != IntPtr.Zero)
             {
-                release_model_object(ref dwpPtr_);
+                ReleaseObject(ref dwpPtr_);
             }
             detPtr_ = dwpPtr_ = IntPtr.Zero;
         }
@@ -79,14 +80,14 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
-            ComDocument.DAIImage image = read_image_file(image_path, out err);
+            SDK_Data_ImageData image = LoadData(image_path, out err);
             if (err == 0)
             {
-                ComDocument.DAIImage rst;
+                SDK_Data_ImageData rst;
                 // Reached only when the image loaded. On a load failure the load code itself is
                 // returned.
                 err = sdk_image_magic_color_infer(ref detPtr_, ref image, out rst);
@@ -97,12 +98,12 @@ namespace ComDocumentAIKit
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
             // The input image is released on every path after the handle check, including a failed
             // load. The release happens after saving because save_image reads from the result, not
             // from the input.
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return (ComDocumentAIResult.ErrorCode)err;
         }
         /// <summary>
@@ -113,23 +114,23 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
             byte[] bgr;
             int io;
-            ComDocument.DAIImage image = read_image_file(image_path, out io);
+            SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
-                ComDocument.DAIImage rst;
+                SDK_Data_ImageData rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_image_magic_color_infer(ref detPtr_, ref image, out rst);
                 if (err == 0)
                 {
-                    // The copy length is w*h bytes taken from the result's dimensions. For
-                    // example, a 640x480 result copies 307200 bytes starting at rst.data.
-                    bgr = new byte[rst.w * rst.h];
+                    // The copy length is width*height times the bytes of a pixel. For example,
+                    // a 640x480 BGR result copies 921600 bytes starting at rst.data.
+                    bgr = new byte[rst.width * rst.height * PixelSize(rst.format)];
                     Marshal.Copy(rst.data, bgr, 0, bgr.Length);
                 }
                 else
@@ -141,9 +142,9 @@ namespace ComDocumentAIKit
             else
             {
                 bgr = Array.Empty<byte>();
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return bgr;
         }
         /// <summary>
@@ -154,14 +155,14 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
-            ComDocument.DAIImage image = read_image_data(data, data.Length, out err);
+            SDK_Data_ImageData image = LoadData(data, data.Length, out err);
             if (err == 0)
             {
-                ComDocument.DAIImage rst;
+                SDK_Data_ImageData rst;
                 err = sdk_image_magic_color_infer(ref detPtr_, ref image, out rst);
                 if (err == 0 && output_path.Length > 0)
                 {
@@ -170,9 +171,9 @@ namespace ComDocumentAIKit
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return (ComDocumentAIResult.ErrorCode)err;
         }
         /// <summary>
@@ -183,21 +184,21 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
             byte[] bgr;
             int io;
-            ComDocument.DAIImage image = read_image_data(data, data.Length, out io);
+            SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
-                ComDocument.DAIImage rst;
+                SDK_Data_ImageData rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_image_magic_color_infer(ref detPtr_, ref image, out rst);
                 if (err == 0)
                 {
-                    bgr = new byte[rst.w * rst.h];
+                    bgr = new byte[rst.width * rst.height * PixelSize(rst.format)];
                     Marshal.Copy(rst.data, bgr, 0, bgr.Length);
                 }
                 else
@@ -208,65 +209,65 @@ namespace ComDocumentAIKit
             else
             {
                 bgr = Array.Empty<byte>();
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return bgr;
         }
 
         /// <summary>
         /// Uses only the dewarp handle, so it works even when the magic-colour model failed to
-        /// load. The dewarp result wraps its image in rst.img, and that is what gets saved.
+        /// load. The dewarp result wraps its image in rst.image, and that is what gets saved.
         /// </summary>
         public ComDocumentAIResult.ErrorCode Dewarp(string image_path, string output_path)
         {
             if (dwpPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
-            ComDocument.DAIImage image = read_image_file(image_path, out err);
+            SDK_Data_ImageData image = LoadData(image_path, out err);
             if (err == 0)
             {
-                ComDocument.DAIImageProcssingResult rst;
+                SDK_Data_Region rst;
                 err = sdk_image_dewarp_infer(ref dwpPtr_, ref image, out rst);
                 if (err == 0 && output_path.Length > 0)
                 {
-                    save_image(ref rst.img, output_path);
+                    save_image(ref rst.image, output_path);
                 }
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return (ComDocumentAIResult.ErrorCode)err;
         }
         /// <summary>
-        /// Dewarp result pixels copied to managed memory as rst.img.w * rst.img.h bytes. Empty on
+        /// Dewarp result pixels copied to managed memory as width * height * pixel-size bytes. Empty on
         /// any failure.
         /// </summary>
         public byte[] Dewarp(string image_path, out ComDocumentAIResult.ErrorCode err)
         {
             if (dwpPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
             byte[] bgr;
             int io;
-            ComDocument.DAIImage image = read_image_file(image_path, out io);
+            SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
-                ComDocument.DAIImageProcssingResult rst;
+                SDK_Data_Region rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_image_dewarp_infer(ref dwpPtr_, ref image, out rst);
                 if (err == 0)
                 {
-                    bgr = new byte[rst.img.w * rst.img.h];
-                    Marshal.Copy(rst.img.data, bgr, 0, bgr.Length);
+                    bgr = new byte[rst.image.width * rst.image.height * PixelSize(rst.image.format)];
+                    Marshal.Copy(rst.image.data, bgr, 0, bgr.Length);
                 }
                 else
                 {
@@ -277,34 +278,34 @@ namespace ComDocumentAIKit
             else
             {
                 bgr = Array.Empty<byte>();
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return bgr;
         }
         public ComDocumentAIResult.ErrorCode Dewarp(byte[] data, string output_path)
         {
             if (dwpPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
-            ComDocument.DAIImage image = read_image_data(data, data.Length, out err);
+            SDK_Data_ImageData image = LoadData(data, data.Length, out err);
             if (err == 0)
             {
-                ComDocument.DAIImageProcssingResult rst;
+                SDK_Data_Region rst;
                 err = sdk_image_dewarp_infer(ref dwpPtr_, ref image, out rst);
                 if (err == 0 && output_path.Length > 0)
                 {
-                    save_image(ref rst.img, output_path);
+                    save_image(ref rst.image, output_path);
                 }
             }
             else
             { 
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return (ComDocumentAIResult.ErrorCode)err;
         }
         /// <summary>
@@ -315,29 +316,29 @@ namespace ComDocumentAIKit
         {
             if (dwpPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
             byte[] bgr= Array.Empty<byte>();
             int io;
-            ComDocument.DAIImage image = read_image_data(data, data.Length, out io);
+            SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
-                ComDocument.DAIImageProcssingResult rst;
+                SDK_Data_Region rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_image_dewarp_infer(ref dwpPtr_, ref image, out rst);
                 if (err == 0)
                 {
-                    bgr = new byte[rst.img.w * rst.img.h];
-                    Marshal.Copy(rst.img.data, bgr, 0, bgr.Length);
+                    bgr = new byte[rst.image.width * rst.image.height * PixelSize(rst.image.format)];
+                    Marshal.Copy(rst.image.data, bgr, 0, bgr.Length);
                 }
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return bgr;
         }
 
@@ -349,16 +350,16 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
-            ComDocument.DAIImage image = read_image_file(image_path, out err);
+            SDK_Data_ImageData image = LoadData(image_path, out err);
             if (err == 0)
             {
                 // err is reused, so the conversion code replaces the load code in what is
                 // returned.
-                ComDocument.DAIImage gray = gray_scale_tranform(ref image, out err);
+                SDK_Data_ImageData gray = gray_scale_tranform(ref image, out err);
                 if (err == 0 && output_path.Length > 0)
                 {
                     save_image(ref gray, output_path);
@@ -366,9 +367,9 @@ namespace ComDocumentAIKit
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return (ComDocumentAIResult.ErrorCode)err;
         }
         /// <summary>
@@ -379,30 +380,30 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
             byte[] bgr = Array.Empty<byte>();
             int io;
-            ComDocument.DAIImage image = read_image_file(image_path, out io);
+            SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
                 // io is reused for the conversion result before being copied into err.
-                ComDocument.DAIImage gray = gray_scale_tranform(ref image, out io);
+                SDK_Data_ImageData gray = gray_scale_tranform(ref image, out io);
                 err = (ComDocumentAIResult.ErrorCode)io;
                 if (err == 0)
                 {
-                    bgr = new byte[gray.w * gray.h];
+                    bgr = new byte[gray.width * gray.height * PixelSize(gray.format)];
                     Marshal.Copy(gray.data, bgr, 0, bgr.Length);
                 }
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return bgr;
         }
         /// <summary>
@@ -413,14 +414,14 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
-            ComDocument.DAIImage image = read_image_data(data, data.Length, out err);
+            SDK_Data_ImageData image = LoadData(data, data.Length, out err);
             if (err == 0)
             {
-                ComDocument.DAIImage gray = gray_scale_tranform(ref image, out err);
+                SDK_Data_ImageData gray = gray_scale_tranform(ref image, out err);
                 if (err == 0 && output_path.Length > 0)
                 {
                     save_image(ref gray, output_path);
@@ -428,41 +429,41 @@ namespace ComDocumentAIKit
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return (ComDocumentAIResult.ErrorCode)err;
         }
         /// <summary>
-        /// Byte-returning in-memory grayscale. The copy length is gray.w * gray.h bytes.
+        /// Byte-returning in-memory grayscale. The copy length is width * height bytes, one a pixel.
         /// </summary>
         public byte[] Grayscale(byte[] data, out ComDocumentAIResult.ErrorCode err)
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
             byte[] bgr = Array.Empty<byte>();
             int io;
-            ComDocument.DAIImage image = read_image_data(data, data.Length, out io);
+            SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
-                ComDocument.DAIImage gray = gray_scale_tranform(ref image, out io);
+                SDK_Data_ImageData gray = gray_scale_tranform(ref image, out io);
                 err = (ComDocumentAIResult.ErrorCode)io;
                 if (err == 0)
                 {
-                    bgr = new byte[gray.w * gray.h];
+                    bgr = new byte[gray.width * gray.height * PixelSize(gray.format)];
                     Marshal.Copy(gray.data, bgr, 0, bgr.Length);
                 }
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return bgr;
         }
         /// <summary>
@@ -472,12 +473,12 @@ namespace ComDocumentAIKit
         [DllImport("DocumentAI.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int sdk_image_magic_color_create(byte[] param, out IntPtr det_model);
         [DllImport("DocumentAI.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int sdk_image_magic_color_infer(ref IntPtr det_model, ref ComDocument.DAIImage image, out ComDocument.DAIImage result);
+        private static extern int sdk_image_magic_color_infer(ref IntPtr det_model, ref SDK_Data_ImageData image, out SDK_Data_ImageData result);
 
         [DllImport("DocumentAI.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int sdk_image_dewarp_create(byte[] param, out IntPtr dwp_model);
         [DllImport("DocumentAI.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int sdk_image_dewarp_infer(ref IntPtr dwp_model, ref ComDocument.DAIImage image, out ComDocument.DAIImageProcssingResult result);
+        private static extern int sdk_image_dewarp_infer(ref IntPtr dwp_model, ref SDK_Data_ImageData image, out SDK_Data_Region result);
         /// <summary>
         /// Dewarp model handle. It is zero whenever creation failed or after Release().
         /// </summary>

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Runtime.InteropServices;
+using ComDocumentAIKit.NativeSDK;
+using DocumentAI_Windows_NetFramework;
 
 namespace ComDocumentAIKit
 {
@@ -42,11 +44,18 @@ namespace ComDocumentAIKit
         public ComDocumentAIOCR(string model, Language language)
         {
             err_ = (ComDocumentAIResult.ErrorCode)sdk_ocr_ocr_create(Encoding.UTF8.GetBytes(model), out detPtr_, language);
-            if (err_ != ComDocumentAIResult.ErrorCode.SUCCESS)
+            if (err_ != ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 detPtr_ = IntPtr.Zero;
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to create the OCR model, you will get an invalid object, please make sure the input model is correct, you can view the model information through the GetModelInfo interface. error code: " + err_.ToString());
+                Logger.Logger.Instance().Warn("Failed to create the OCR model, you will get an invalid object, please make sure the input model is correct, you can view the model information through the GetModelInfo interface. error code: " + err_.ToString());
             }
+        }
+        /// <summary>
+        /// The OCR handle, which table recognition borrows.
+        /// </summary>
+        internal IntPtr GetObject()
+        {
+            return detPtr_;
         }
         /// <summary>
         /// Idempotent. A second call finds a zero handle and skips the native release.
@@ -55,7 +64,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ != IntPtr.Zero)
             {
-                release_model_object(ref detPtr_);
+                ReleaseObject(ref detPtr_);
             }
             detPtr_ = IntPtr.Zero;
         }
@@ -67,13 +76,13 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
             List<ComDocumentAIResult.OCRResult> rst = new List<ComDocumentAIResult.OCRResult>();
             int io;
-            ComDocument.DAIImage image = read_image_file(image_path, out io);
+            SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
@@ -85,15 +94,15 @@ namespace ComDocumentAIKit
                 err = (ComDocumentAIResult.ErrorCode)sdk_ocr_ocr_infer(ref detPtr_, ref image, out det_rst, out rec_rst, out num_det);
                 // Merging and both native releases run whatever err holds. The managed list must
                 // be built before the buffers are freed, so this order must be kept.
-                rst = ComDocument.OCRResultMerger.mergeOCRResult(det_rst, rec_rst, num_det);
+                rst = ResultConverter.ParseOCRResults(det_rst, rec_rst, num_det);
                 sdk_ocr_det_release_result(det_rst);
                 sdk_ocr_rec_release_result(rec_rst);
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return rst;
         }
         /// <summary>
@@ -104,13 +113,13 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
             List<ComDocumentAIResult.OCRResult> rst = new List<ComDocumentAIResult.OCRResult>();
             int io;
-            ComDocument.DAIImage image = read_image_data(data, data.Length, out io);
+            SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
@@ -118,15 +127,15 @@ namespace ComDocumentAIKit
                 IntPtr rec_rst;
                 int num_det = 0;
                 err = (ComDocumentAIResult.ErrorCode)sdk_ocr_ocr_infer(ref detPtr_, ref image, out det_rst, out rec_rst, out num_det);
-                rst = ComDocument.OCRResultMerger.mergeOCRResult(det_rst, rec_rst, num_det);
+                rst = ResultConverter.ParseOCRResults(det_rst, rec_rst, num_det);
                 sdk_ocr_det_release_result(det_rst);
                 sdk_ocr_rec_release_result(rec_rst);
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return rst;
         }
         /// <summary>
@@ -137,13 +146,13 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
             List<ComDocumentAIResult.OCRResult> rst = new List<ComDocumentAIResult.OCRResult>();
             int io;
-            ComDocument.DAIImage image = read_image_file(image_path, out io);
+            SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
@@ -152,14 +161,14 @@ namespace ComDocumentAIKit
                 int num_det = 0;
                 // num_det starts at 0 and is set by the engine to the number of regions found.
                 err = (ComDocumentAIResult.ErrorCode)sdk_ocr_det_infer(ref detPtr_, ref image, out det_rst, out num_det);
-                rst = ComDocument.OCRResultMerger.mergeOCRResult(det_rst, rec_rst, num_det);
+                rst = ResultConverter.ParseOCRResults(det_rst, rec_rst, num_det);
                 sdk_ocr_det_release_result(det_rst);
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return rst;
         }
         /// <summary>
@@ -170,13 +179,13 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
             List<ComDocumentAIResult.OCRResult> rst = new List<ComDocumentAIResult.OCRResult>();
             int io;
-            ComDocument.DAIImage image = read_image_data(data, data.Length, out io);
+            SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
@@ -184,14 +193,14 @@ namespace ComDocumentAIKit
                 IntPtr rec_rst = IntPtr.Zero;
                 int num_det = 0;
                 err = (ComDocumentAIResult.ErrorCode)sdk_ocr_det_infer(ref detPtr_, ref image, out det_rst, out num_det);
-                rst = ComDocument.OCRResultMerger.mergeOCRResult(det_rst, rec_rst, num_det);
+                rst = ResultConverter.ParseOCRResults(det_rst, rec_rst, num_det);
                 sdk_ocr_det_release_result(det_rst);
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return rst;
         }
         /// <summary>
@@ -202,26 +211,26 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
             List<ComDocumentAIResult.OCRResult> rst = new List<ComDocumentAIResult.OCRResult>();
             int io;
-            ComDocument.DAIImage image = read_image_file(image_path, out io);
+            SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
-                ComDocument.rec sub_rst;
+                RecResult sub_rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_ocr_rec_infer(ref detPtr_, ref image, out sub_rst);
                 if (err == 0)
                 {
                     ComDocumentAIResult.OCRResult iterm = new ComDocumentAIResult.OCRResult();
                     // The text is converted to a managed string here, while sub_rst is still in
                     // scope.
-                    iterm.text = ConvertIntPtrToString(sub_rst.text);
-                    iterm.rec_scores = sub_rst.scores;
-                    iterm.cls_labels = sub_rst.cls_label;
+                    iterm.text = ConvertIntPtrUTF8ToString(sub_rst.Text);
+                    iterm.rec_scores = sub_rst.Score;
+                    iterm.cls_labels = sub_rst.Cls_label;
                     // Line recognition gives no classifier confidence, so cls_scores is fixed at
                     // 1.0 while cls_labels comes from the engine.
                     iterm.cls_scores = 1.0f;
@@ -230,9 +239,9 @@ namespace ComDocumentAIKit
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return rst;
         }
         /// <summary>
@@ -243,33 +252,33 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                ComDocument.ComDocumentAIEngine.getInstance().DAIError("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
             List<ComDocumentAIResult.OCRResult> rst = new List<ComDocumentAIResult.OCRResult>();
             int io;
-            ComDocument.DAIImage image = read_image_data(data, data.Length, out io);
+            SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
             if (err == 0)
             {
-                ComDocument.rec sub_rst;
+                RecResult sub_rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_ocr_rec_infer(ref detPtr_, ref image, out sub_rst);
                 if (err == 0)
                 {
                     ComDocumentAIResult.OCRResult iterm = new ComDocumentAIResult.OCRResult();
-                    iterm.text = ConvertIntPtrToString(sub_rst.text);
-                    iterm.rec_scores = sub_rst.scores;
-                    iterm.cls_labels = sub_rst.cls_label;
+                    iterm.text = ConvertIntPtrUTF8ToString(sub_rst.Text);
+                    iterm.rec_scores = sub_rst.Score;
+                    iterm.cls_labels = sub_rst.Cls_label;
                     iterm.cls_scores = 1.0f;
                     rst.Add(iterm);
                 }
             }
             else
             {
-                ComDocument.ComDocumentAIEngine.getInstance().LogToOut("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
-            release_image_object(ref image);
+            ReleaseData(ref image);
             return rst;
         }
 
@@ -280,11 +289,11 @@ namespace ComDocumentAIKit
         [DllImport("DocumentAI.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int sdk_ocr_ocr_create(byte[] det_param, out IntPtr det_model, Language lang);
         [DllImport("DocumentAI.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int sdk_ocr_ocr_infer(ref IntPtr det_model, ref ComDocument.DAIImage image, out IntPtr det_rst, out IntPtr rec_rst, out int num_det);
+        private static extern int sdk_ocr_ocr_infer(ref IntPtr det_model, ref SDK_Data_ImageData image, out IntPtr det_rst, out IntPtr rec_rst, out int num_det);
         [DllImport("DocumentAI.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int sdk_ocr_det_infer(ref IntPtr det_model, ref ComDocument.DAIImage image, out IntPtr det_rst, out int num_det);
+        private static extern int sdk_ocr_det_infer(ref IntPtr det_model, ref SDK_Data_ImageData image, out IntPtr det_rst, out int num_det);
         [DllImport("DocumentAI.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int sdk_ocr_rec_infer(ref IntPtr det_model, ref ComDocument.DAIImage image, out ComDocument.rec result);
+        private static extern int sdk_ocr_rec_infer(ref IntPtr det_model, ref SDK_Data_ImageData image, out RecResult result);
         /// <summary>
         /// Each release frees a result buffer returned by an infer call. Each buffer must be
         /// released exactly once, and only after merging has read it.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Runtime.InteropServices;
-using ComDocumentAIKit.simple_JSON;
+using DocumentAI_Windows_NetFramework;
 using ComDocumentAIKit.NativeSDK;
 using static ComDocumentAIKit.ComDocumentAIOCR;
 using static ComDocumentAIKit.ComDocumentAIResult;
@@ -70,9 +70,9 @@ namespace ComDocumentAIKit
             // Creation never throws. On failure the handle is reset to zero, so Predict and
             // Release treat the object as invalid, and the caller must check the warning or the
             // error code.
-            if (err_ != ErrorCode.e_OK) {
+            if (err_ != ErrorCode.e_SUCCESS) {
                 inst_ = IntPtr.Zero;
-                ComDocumentAIApicaller.GetInstance().Warn("Failed to create the TableRec model, you will get an invalid object, please make sure the input model is correct, you can view the model information through the GetModelInfo interface. error code: "+ err_.ToString());
+                Logger.Logger.Instance().Warn("Failed to create the TableRec model, you will get an invalid object, please make sure the input model is correct, you can view the model information through the GetModelInfo interface. error code: "+ err_.ToString());
             }
         }
         /// <summary>
@@ -85,10 +85,10 @@ namespace ComDocumentAIKit
             // Handles are copied into locals because ref parameters need variables.
             IntPtr ocr_item = ocr.GetObject();
             IntPtr detection_item = detection.GetObject();
-            err_ = (ErrorCode)sdk_table_rec_create_by_handle(out inst_, ref ocr_item, ref detection_item);
-            if (err_ != ErrorCode.e_OK) {
+            err_ = (ErrorCode)sdk_table_rec_create_by_handle(out inst_, ref detection_item, ref ocr_item);
+            if (err_ != ErrorCode.e_SUCCESS) {
                 inst_ = IntPtr.Zero;
-                ComDocumentAIApicaller.GetInstance().Warn("Failed to create the TableRec model, you will get an invalid object, please make sure the input model is correct, you can view the model information through the GetModelInfo interface. error code: " + err_.ToString());
+                Logger.Logger.Instance().Warn("Failed to create the TableRec model, you will get an invalid object, please make sure the input model is correct, you can view the model information through the GetModelInfo interface. error code: " + err_.ToString());
             }
         }
         ~ComDocumentAITableRec() { }
@@ -119,7 +119,7 @@ namespace ComDocumentAIKit
             // e_MODEL_FUNCTION_UNSUPPORTED.
             if (inst_== IntPtr.Zero)
             {
-                ComDocumentAIApicaller.GetInstance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<TableRecResult>();
             }
@@ -128,22 +128,22 @@ namespace ComDocumentAIKit
             int err_item;
             SDK_Data_ImageData sdk_image = ComDocumentAI.LoadData(image_path, out err_item);
             err = (ErrorCode)err_item;
-            if (err == ErrorCode.e_OK)
+            if (err == ErrorCode.e_SUCCESS)
             {
                 IntPtr results;
                 int num;
                 err = (ErrorCode)sdk_table_rec_infer(ref inst_, ref sdk_image, out results, out num,enable_table_detection,enable_ocr, (int)table_type);
-                if(err == ErrorCode.e_OK)
+                if(err == ErrorCode.e_SUCCESS)
                 {
                     // The native results must be converted before they are released. The release
                     // step frees the memory that GetTableRecResult reads from.
-                    res = ComDocumentAIJson.GetTableRecResult(results, num);
+                    res = ResultConverter.ParseTableResults(results, num);
                     sdk_table_rec_release_result(ref results,num);
                 }
             }
             else
             {
-                ComDocumentAIApicaller.GetInstance().Warn("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
             // Reached on every path after the load, including a failed load or a failed inference.
             ComDocumentAI.ReleaseData(ref sdk_image);
@@ -164,7 +164,7 @@ namespace ComDocumentAIKit
             // e_MODEL_FUNCTION_UNSUPPORTED.
             if (inst_ == IntPtr.Zero)
             {
-                ComDocumentAIApicaller.GetInstance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<TableRecResult>();
             }
@@ -173,21 +173,21 @@ namespace ComDocumentAIKit
             // data.Length is read before any native call, so a null array throws here.
             SDK_Data_ImageData sdk_image = ComDocumentAI.LoadData(data,data.Length,out err_item);
             err = (ErrorCode)err_item;
-            if (err == ErrorCode.e_OK)
+            if (err == ErrorCode.e_SUCCESS)
             {
                 IntPtr results;
                 int num;
                 err = (ErrorCode)sdk_table_rec_infer(ref inst_, ref sdk_image, out results, out num, enable_table_detection, enable_ocr, (int)table_type);
-                if (err == ErrorCode.e_OK)
+                if (err == ErrorCode.e_SUCCESS)
                 {
                     // Converted before release, because the release frees the buffer being read.
-                    res = ComDocumentAIJson.GetTableRecResult(results, num);
+                    res = ResultConverter.ParseTableResults(results, num);
                     sdk_table_rec_release_result(ref results, num);
                 }
             }
             else
             {
-                ComDocumentAIApicaller.GetInstance().Warn("Failed to load the image, please make sure the path of the input image is correct");
+                Logger.Logger.Instance().Warn("Failed to load the image, please make sure the path of the input image is correct");
             }
             // Reached whether loading or inference succeeded or failed.
             ComDocumentAI.ReleaseData(ref sdk_image);

@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Permissions;
 using ComDocumentAIKit;
+using ComDocumentAIKit.NativeSDK;
 
 namespace DocumentAI_Windows_NetFramework
 {
@@ -25,10 +26,10 @@ namespace DocumentAI_Windows_NetFramework
                 // Each element is created here and then overwritten by PtrToStructure below, so
                 // this pre-fill has no effect on the output.
                 var resultData_DB =
-                    new DBResult[RowCount];
+                    new SDK_Data_Quad[RowCount];
                 for (var i = 0; i < resultData_DB.Length; ++i)
                 {
-                    resultData_DB[i] = new DBResult();
+                    resultData_DB[i] = new SDK_Data_Quad();
                 }
                 for (var i = 0; i < RowCount; i++)
                 {
@@ -36,11 +37,11 @@ namespace DocumentAI_Windows_NetFramework
                     var ocr_result = new ComDocumentAIResult.OCRResult();
                     // The address is the base plus i times the struct size. For example, with a
                     // 40-byte struct, row 3 is read at base + 120.
-                    resultData_DB[i] = ((DBResult)(Marshal.PtrToStructure((IntPtr)(DBPtr.ToInt64() + (i * Marshal.SizeOf(typeof(DBResult)))),
-                            typeof(DBResult))));
+                    resultData_DB[i] = ((SDK_Data_Quad)(Marshal.PtrToStructure((IntPtr)(DBPtr.ToInt64() + (i * Marshal.SizeOf(typeof(SDK_Data_Quad)))),
+                            typeof(SDK_Data_Quad))));
                     // The box array comes from the marshalled struct, so it replaces the eight
                     // zeros set by the constructor.
-                    ocr_result.boxes = resultData_DB[i].Boxes;
+                    ocr_result.boxes = resultData_DB[i].points;
                     Rec_results.Add(ocr_result);
                 }
             }
@@ -86,7 +87,7 @@ namespace DocumentAI_Windows_NetFramework
             // combined box and text.
             foreach (var ocr_result in Rec_results)
             {
-                output.Instance.writelog(ocr_result.ToString());
+                Logger.Logger.Instance().Info(ocr_result.ToString());
             }
             return Rec_results;
         }
@@ -120,7 +121,7 @@ namespace DocumentAI_Windows_NetFramework
             }
             foreach (var det_result in Det_results)
             {
-                output.Instance.writelog(det_result.ToString());
+                Logger.Logger.Instance().Info(det_result.ToString());
             }
             return Det_results;
         }
@@ -242,7 +243,7 @@ namespace DocumentAI_Windows_NetFramework
             // Logging prints only the JSON form of each table.
             foreach (var tr_result in TR_results)
             {
-                output.Instance.writelog(tr_result.ToString());
+                Logger.Logger.Instance().Info(tr_result.ToString());
             }
             return TR_results;
         }

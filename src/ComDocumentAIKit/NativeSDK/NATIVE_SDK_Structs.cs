@@ -158,4 +158,93 @@ namespace ComDocumentAIKit.NativeSDK
         public IntPtr data;
         public SDK_Data_Rect rect;
     }
+
+    /// <summary>
+    /// One recognised line: its UTF-8 text, owned by the engine, its score and its cls label.
+    /// </summary>
+    internal struct RecResult
+    {
+        public IntPtr Text;
+        public Single Score;
+        public Int32 Cls_label;
+    }
+
+    internal struct DetBox
+    {
+        public Single Left;
+        public Single Top;
+        public Single Right;
+        public Single Bottom;
+    }
+
+    internal struct DetResult
+    {
+        public IntPtr Label;
+        public DetBox Box;
+        public Single Score;
+    }
+
+    internal struct TableBox
+    {
+        public Int32 Left;
+        public Int32 Top;
+        public Int32 Right;
+        public Int32 Bottom;
+    }
+
+    internal struct TableLine
+    {
+        public Int32 Xmin;
+        public Int32 Ymin;
+        public Int32 Xmax;
+        public Int32 Ymax;
+    }
+
+    internal struct TableCellText
+    {
+        [MarshalAs(UnmanagedType.LPStr)]
+        public String pText;
+        public TableBox Bbox;
+        public Single Conf;
+    }
+
+    internal struct TableCell
+    {
+        public Int32 Row1;
+        public Int32 Col1;
+        public Int32 Row2;
+        public Int32 Col2;
+        public TableBox Bbox;
+        [MarshalAs(UnmanagedType.LPStr)]
+        public String PText;
+        public Int32 Text_count;
+        public IntPtr Text;
+    }
+
+    /// <summary>
+    /// One table; the arrays behind the pointers hold row_count, col_count, Num_hline, Num_vline
+    /// and Num_cell entries.
+    /// </summary>
+    internal struct TableResult
+    {
+        public TableBox Bound;
+        public Int32 Row_count;
+        public Int32 Col_count;
+        public Single Angle;
+        public IntPtr Table_type;
+        public Int32 Num;
+        [MarshalAs(UnmanagedType.LPStr)]
+        public String Html;
+        [MarshalAs(UnmanagedType.LPStr)]
+        public String Json;
+        public IntPtr H_row;
+        public IntPtr W_col;
+        public Int32 Num_hline;
+        public IntPtr H_line;
+        public Int32 Num_vline;
+        public IntPtr V_line;
+        public Int32 Num_cell;
+        public IntPtr Cell;
+        public Single Confidence;
+    }
 }
