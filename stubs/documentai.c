@@ -310,6 +310,27 @@ static unsigned char *set_image(TessBaseAPI *api, const SDK_Data_ImageData *img)
     return g;
 }
 
+/* Recognises the whole page; *g holds the luminance image until page_done. */
+static int recognize_page(TessBaseAPI *api, const SDK_Data_ImageData *img, unsigned char **g, TessResultIterator **ri)
+{
+    *ri = NULL;
+    *g = set_image(api, img);
+    TessBaseAPISetPageSegMode(api, PSM_AUTO);
+    if (TessBaseAPIRecognize(api, NULL) != 0) {
+        free(*g);
+        return e_FAIL;
+    }
+    *ri = TessBaseAPIGetIterator(api);
+    return e_SUCCESS;
+}
+
+static void page_done(TessBaseAPI *api, TessResultIterator *ri, unsigned char *g)
+{
+    TessResultIteratorDelete(ri);
+    TessBaseAPIClear(api);
+    free(g);
+}
+
 /* Copies s without its trailing white space. */
 static char *trimmed(const char *s)
 {
@@ -353,13 +374,9 @@ static int ocr_lines(Handle *h, const SDK_Data_ImageData *img, SDK_Data_Quad **q
     if (!is_live(h, K_OCR)) return e_INVALID_HANDLE;
     int rc = valid_image(img);
     if (rc != e_SUCCESS) return rc;
-    unsigned char *g = set_image(h->api, img);
-    TessBaseAPISetPageSegMode(h->api, PSM_AUTO);
-    if (TessBaseAPIRecognize(h->api, NULL) != 0) {
-        free(g);
-        return e_FAIL;
-    }
-    TessResultIterator *ri = TessBaseAPIGetIterator(h->api);
+    unsigned char *g;
+    TessResultIterator *ri;
+    if ((rc = recognize_page(h->api, img, &g, &ri)) != e_SUCCESS) return rc;
     int n = 0, cap = 0;
     SDK_Data_Quad *q = NULL;
     RecResult *r = NULL;
@@ -385,9 +402,7 @@ static int ocr_lines(Handle *h, const SDK_Data_ImageData *img, SDK_Data_Quad **q
         r[n].cls_label = upside_down(pi);
         n++;
     } while (TessResultIteratorNext(ri, RIL_TEXTLINE));
-    TessResultIteratorDelete(ri);
-    TessBaseAPIClear(h->api);
-    free(g);
+    page_done(h->api, ri, g);
     if (n > 0) {
         r[n].text = NULL; /* ends the array for sdk_ocr_rec_release_result */
         *quads = q;
@@ -497,13 +512,9 @@ int sdk_detection_layout_analysis_infer(void **handle, const SDK_Data_ImageData 
     if (!is_live(h, K_LAYOUT)) return e_INVALID_HANDLE;
     int rc = valid_image(img);
     if (rc != e_SUCCESS) return rc;
-    unsigned char *g = set_image(h->api, img);
-    TessBaseAPISetPageSegMode(h->api, PSM_AUTO);
-    if (TessBaseAPIRecognize(h->api, NULL) != 0) {
-        free(g);
-        return e_FAIL;
-    }
-    TessResultIterator *ri = TessBaseAPIGetIterator(h->api);
+    unsigned char *g;
+    TessResultIterator *ri;
+    if ((rc = recognize_page(h->api, img, &g, &ri)) != e_SUCCESS) return rc;
     if (ri) do {
         const TessPageIterator *pi = TessResultIteratorGetPageIteratorConst(ri);
         int l, t, r, b;
@@ -511,9 +522,7 @@ int sdk_detection_layout_analysis_infer(void **handle, const SDK_Data_ImageData 
             add_detection(results, num, block_label(TessPageIteratorBlockType(pi)), l, t, r, b,
                           TessResultIteratorConfidence(ri, RIL_BLOCK) / 100.0f);
     } while (TessResultIteratorNext(ri, RIL_BLOCK));
-    TessResultIteratorDelete(ri);
-    TessBaseAPIClear(h->api);
-    free(g);
+    page_done(h->api, ri, g);
     return e_SUCCESS;
 }
 

@@ -15,6 +15,10 @@ namespace ComDocumentAIKit
         internal IntPtr inst_;
         internal ComDocumentAIResult.ErrorCode err_;
 
+        internal ComDocumentAI()
+        {
+        }
+
         [DllImport("DocumentAI.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int sdk_data_load_file(byte[] path, out SDK_Data_ImageData image);
         [DllImport("DocumentAI.dll", CallingConvention = CallingConvention.Cdecl)]
