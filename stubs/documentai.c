@@ -131,11 +131,10 @@ static char *read_text(const char *path)
     return s;
 }
 
-/* The line "functions:" of the model names what it serves; 0 when the function is named. */
-static int check_model(const char *path, const char *function)
+/* The line "functions:" of the model's text names what it serves; 0 when the function is named,
+ * or for no function, when the line is there. The text is cut up on the way. */
+static int model_serves(char *text, const char *function)
 {
-    char *text = read_text(path);
-    if (!text) return e_FILE_NOT_FOUND;
     int rc = e_MODEL_INVALID_FORMAT;
     for (char *line = strtok(text, "\r\n"); line; line = strtok(NULL, "\r\n")) {
         if (strncmp(line, "functions:", 10) != 0) continue;
@@ -145,18 +144,27 @@ static int check_model(const char *path, const char *function)
         if (!function) rc = e_SUCCESS;
         break;
     }
+    return rc;
+}
+
+static int check_model(const char *path, const char *function)
+{
+    char *text = read_text(path);
+    if (!text) return e_FILE_NOT_FOUND;
+    int rc = model_serves(text, function);
     free(text);
     return rc;
 }
 
 int sdk_model_info(const char *path, char *info)
 {
-    int rc = check_model(path, NULL);
-    if (rc != e_SUCCESS) return rc;
     char *text = read_text(path);
+    if (!text) return e_FILE_NOT_FOUND;
     snprintf(info, 4096, "%s", text);
+    int rc = model_serves(text, NULL);
+    if (rc != e_SUCCESS) info[0] = 0;
     free(text);
-    return e_SUCCESS;
+    return rc;
 }
 
 /* ---- images ---- */
@@ -168,6 +176,12 @@ static int valid_image(const SDK_Data_ImageData *img)
     if (img->width <= 0 || img->height <= 0) return e_IMAGE_W_H_ERROR;
     if (img->format < F_GRAY || img->format > F_RGB) return e_IMAGE_UNSUPPORTED_FORMAT;
     return e_SUCCESS;
+}
+
+/* The check that starts every infer call: a live handle of the kind, and an image. */
+static int check_call(const void *h, int kind, const SDK_Data_ImageData *img)
+{
+    return is_live(h, kind) ? valid_image(img) : e_INVALID_HANDLE;
 }
 
 static int from_stb(unsigned char *rgb, int w, int h, SDK_Data_ImageData *image)
@@ -352,16 +366,29 @@ static int upside_down(const TessPageIterator *it)
     return o == ORIENTATION_PAGE_DOWN;
 }
 
-int sdk_ocr_ocr_create(const char *model, void **handle, int language)
+/* A handle of the kind where the model names the function, with its own tesseract if asked. */
+static int create_handle(const char *model, const char *function, int kind, int tesseract, int language, void **handle)
 {
     *handle = NULL;
-    int rc = check_model(model, "ocr");
+    int rc = check_model(model, function);
     if (rc != e_SUCCESS) return rc;
-    TessBaseAPI *api = open_tesseract(language);
-    if (!api) return e_MODEL_FUNCTION_UNSUPPORTED;
-    Handle *h = new_handle(K_OCR);
+    TessBaseAPI *api = NULL;
+    if (tesseract && !(api = open_tesseract(language))) return e_MODEL_FUNCTION_UNSUPPORTED;
+    Handle *h = new_handle(kind);
     h->api = api;
     *handle = h;
+    return e_SUCCESS;
+}
+
+int sdk_ocr_ocr_create(const char *model, void **handle, int language)
+{
+    return create_handle(model, "ocr", K_OCR, 1, language, handle);
+}
+
+int sdk_ocr_rec_release_result(RecResult *results)
+{
+    for (RecResult *r = results; r && r->text; r++) free(r->text);
+    free(results);
     return e_SUCCESS;
 }
 
@@ -371,8 +398,7 @@ static int ocr_lines(Handle *h, const SDK_Data_ImageData *img, SDK_Data_Quad **q
     *quads = NULL;
     if (recs) *recs = NULL;
     *num = 0;
-    if (!is_live(h, K_OCR)) return e_INVALID_HANDLE;
-    int rc = valid_image(img);
+    int rc = check_call(h, K_OCR, img);
     if (rc != e_SUCCESS) return rc;
     unsigned char *g;
     TessResultIterator *ri;
@@ -403,17 +429,11 @@ static int ocr_lines(Handle *h, const SDK_Data_ImageData *img, SDK_Data_Quad **q
         n++;
     } while (TessResultIteratorNext(ri, RIL_TEXTLINE));
     page_done(h->api, ri, g);
-    if (n > 0) {
-        r[n].text = NULL; /* ends the array for sdk_ocr_rec_release_result */
-        *quads = q;
-        *num = n;
-        if (recs) *recs = r;
-    }
-    if (!recs || n == 0) {
-        for (int i = 0; i < n; i++) free(r[i].text);
-        free(r);
-        if (n == 0) free(q);
-    }
+    if (n > 0) r[n].text = NULL; /* ends the array for sdk_ocr_rec_release_result */
+    *quads = q;
+    *num = n;
+    if (recs) *recs = r;
+    else sdk_ocr_rec_release_result(r);
     return e_SUCCESS;
 }
 
@@ -432,8 +452,7 @@ int sdk_ocr_rec_infer(void **handle, const SDK_Data_ImageData *img, RecResult *r
 {
     memset(result, 0, sizeof *result);
     Handle *h = *handle;
-    if (!is_live(h, K_OCR)) return e_INVALID_HANDLE;
-    int rc = valid_image(img);
+    int rc = check_call(h, K_OCR, img);
     if (rc != e_SUCCESS) return rc;
     unsigned char *g = set_image(h->api, img);
     TessBaseAPISetPageSegMode(h->api, PSM_SINGLE_LINE);
@@ -455,25 +474,11 @@ int sdk_ocr_rec_infer(void **handle, const SDK_Data_ImageData *img, RecResult *r
 
 int sdk_ocr_det_release_result(SDK_Data_Quad *results) { free(results); return e_SUCCESS; }
 
-int sdk_ocr_rec_release_result(RecResult *results)
-{
-    for (RecResult *r = results; r && r->text; r++) free(r->text);
-    free(results);
-    return e_SUCCESS;
-}
 
 /* ---- layout analysis and stamps ---- */
 int sdk_detection_layout_analysis_create(const char *model, void **handle)
 {
-    *handle = NULL;
-    int rc = check_model(model, "layout_analysis");
-    if (rc != e_SUCCESS) return rc;
-    TessBaseAPI *api = open_tesseract(3);
-    if (!api) return e_MODEL_FUNCTION_UNSUPPORTED;
-    Handle *h = new_handle(K_LAYOUT);
-    h->api = api;
-    *handle = h;
-    return e_SUCCESS;
+    return create_handle(model, "layout_analysis", K_LAYOUT, 1, 3, handle);
 }
 
 static const char *block_label(int type)
@@ -509,8 +514,7 @@ int sdk_detection_layout_analysis_infer(void **handle, const SDK_Data_ImageData 
     *results = NULL;
     *num = 0;
     Handle *h = *handle;
-    if (!is_live(h, K_LAYOUT)) return e_INVALID_HANDLE;
-    int rc = valid_image(img);
+    int rc = check_call(h, K_LAYOUT, img);
     if (rc != e_SUCCESS) return rc;
     unsigned char *g;
     TessResultIterator *ri;
@@ -528,11 +532,7 @@ int sdk_detection_layout_analysis_infer(void **handle, const SDK_Data_ImageData 
 
 int sdk_detection_seal_create(const char *model, void **handle)
 {
-    *handle = NULL;
-    int rc = check_model(model, "seal");
-    if (rc != e_SUCCESS) return rc;
-    *handle = new_handle(K_SEAL);
-    return e_SUCCESS;
+    return create_handle(model, "seal", K_SEAL, 0, 0, handle);
 }
 
 typedef struct { int l, t, r, b; long count; } Component;
@@ -583,8 +583,7 @@ int sdk_detection_seal_infer(void **handle, const SDK_Data_ImageData *img, DetRe
 {
     *results = NULL;
     *num = 0;
-    if (!is_live(*handle, K_SEAL)) return e_INVALID_HANDLE;
-    int rc = valid_image(img);
+    int rc = check_call(*handle, K_SEAL, img);
     if (rc != e_SUCCESS) return rc;
     int w = img->width, h = img->height;
     unsigned char *red = malloc((size_t)w * h);
@@ -623,11 +622,7 @@ int sdk_detection_release_result(DetResult *results) { free(results); return e_S
 /* ---- magic colour, dewarp ---- */
 int sdk_image_magic_color_create(const char *model, void **handle)
 {
-    *handle = NULL;
-    int rc = check_model(model, "magic_color");
-    if (rc != e_SUCCESS) return rc;
-    *handle = new_handle(K_MAGIC);
-    return e_SUCCESS;
+    return create_handle(model, "magic_color", K_MAGIC, 0, 0, handle);
 }
 
 /* The paper is the mean colour of the brighter half of the pixels; each channel is scaled so
@@ -635,8 +630,7 @@ int sdk_image_magic_color_create(const char *model, void **handle)
 int sdk_image_magic_color_infer(void **handle, const SDK_Data_ImageData *img, SDK_Data_ImageData *result)
 {
     memset(result, 0, sizeof *result);
-    if (!is_live(*handle, K_MAGIC)) return e_INVALID_HANDLE;
-    int rc = valid_image(img);
+    int rc = check_call(*handle, K_MAGIC, img);
     if (rc != e_SUCCESS) return rc;
     long n = (long)img->width * img->height, hist[256] = { 0 };
     unsigned char *g = to_gray(img);
@@ -654,13 +648,14 @@ int sdk_image_magic_color_infer(void **handle, const SDK_Data_ImageData *img, SD
         sum[2] += r;
         count++;
     }
+    double scale[3];
+    for (int k = 0; k < 3; k++) scale[k] = 255.0 / (sum[k] / count < 1 ? 1 : sum[k] / count);
     unsigned char *out = malloc(n * 3);
     for (long i = 0; i < n; i++) {
         int v[3];
         bgr_at(img, i, &v[0], &v[1], &v[2]);
         for (int k = 0; k < 3; k++) {
-            double paper = sum[k] / count < 1 ? 1 : sum[k] / count;
-            double s = v[k] * 255.0 / paper;
+            double s = v[k] * scale[k];
             out[i * 3 + k] = (unsigned char)(s > 255 ? 255 : s + 0.5);
         }
     }
@@ -674,11 +669,7 @@ int sdk_image_magic_color_infer(void **handle, const SDK_Data_ImageData *img, SD
 
 int sdk_image_dewarp_create(const char *model, void **handle)
 {
-    *handle = NULL;
-    int rc = check_model(model, "dewarp");
-    if (rc != e_SUCCESS) return rc;
-    *handle = new_handle(K_DEWARP);
-    return e_SUCCESS;
+    return create_handle(model, "dewarp", K_DEWARP, 0, 0, handle);
 }
 
 /* Otsu's threshold of a luminance image. */
@@ -712,8 +703,7 @@ static int distance(SDK_Data_Point a, SDK_Data_Point b)
 int sdk_image_dewarp_infer(void **handle, const SDK_Data_ImageData *img, SDK_Data_Region *result)
 {
     memset(result, 0, sizeof *result);
-    if (!is_live(*handle, K_DEWARP)) return e_INVALID_HANDLE;
-    int rc = valid_image(img);
+    int rc = check_call(*handle, K_DEWARP, img);
     if (rc != e_SUCCESS) return rc;
     int w = img->width, h = img->height;
     long n = (long)w * h;
@@ -774,16 +764,11 @@ int sdk_image_dewarp_infer(void **handle, const SDK_Data_ImageData *img, SDK_Dat
 /* ---- table recognition ---- */
 int sdk_table_rec_create(const char *model, void **handle, int enable_table_detection, int enable_ocr_rec, int language)
 {
-    *handle = NULL;
-    int rc = check_model(model, "table_rec");
+    int rc = create_handle(model, "table_rec", K_TABLE, enable_ocr_rec, language, handle);
     if (rc != e_SUCCESS) return rc;
-    TessBaseAPI *api = NULL;
-    if (enable_ocr_rec && !(api = open_tesseract(language))) return e_MODEL_FUNCTION_UNSUPPORTED;
-    Handle *h = new_handle(K_TABLE);
-    h->api = api;
+    Handle *h = *handle;
     h->detection = enable_table_detection != 0;
     h->recognition = enable_ocr_rec != 0;
-    *handle = h;
     return e_SUCCESS;
 }
 
