@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Xunit;
 using static ComDocumentAIKit.ComDocumentAIResult;
 
@@ -26,6 +28,24 @@ namespace ComDocumentAIKit.Tests
                 Assert.Contains(regions, r => Covers(r, 45, 145, 655, 240));
                 Assert.All(regions, r => Assert.InRange(r.scores, 0.5f, 1f));
             }
+            detection.Release();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static float[] FirstBox(ComDocumentAIDetection detection)
+        {
+            return detection.LayoutAnalysis(Page, out _)[0].boxes;
+        }
+
+        [Fact]
+        public void ABoxOutlivesItsResult()
+        {
+            var detection = new ComDocumentAIDetection(TestFiles.Model);
+            float[] box = FirstBox(detection);
+            float[] copy = (float[])box.Clone();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(copy, box);
             detection.Release();
         }
 

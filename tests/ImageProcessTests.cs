@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 using static ComDocumentAIKit.ComDocumentAIResult;
@@ -97,6 +98,24 @@ namespace ComDocumentAIKit.Tests
             {
                 Directory.SetCurrentDirectory(current);
             }
+            process.Release();
+        }
+
+        [Fact]
+        public void RepeatedCallsGiveTheirResultImagesBack()
+        {
+            var process = new ComDocumentAIImageProcess(TestFiles.Model);
+            var self = Process.GetCurrentProcess();
+            long before = self.WorkingSet64;
+            // each round makes about 850 KB of result images
+            for (int i = 0; i < 300; i++)
+            {
+                Assert.Equal(ErrorCode.e_SUCCESS, process.Grayscale(Tinted, ""));
+                Assert.Equal(ErrorCode.e_SUCCESS, process.MagicColor(Tinted, ""));
+                Assert.Equal(ErrorCode.e_SUCCESS, process.Dewarp(Pasted, ""));
+            }
+            self.Refresh();
+            Assert.InRange(self.WorkingSet64 - before, long.MinValue, 64L << 20);
             process.Release();
         }
 

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Xunit;
 using static ComDocumentAIKit.ComDocumentAIResult;
 
@@ -31,6 +33,24 @@ namespace ComDocumentAIKit.Tests
                 Assert.InRange(second[1], 95, 110);
                 Assert.InRange(second[5], 125, 140);
             }
+            ocr.Release();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int[] FirstBox(ComDocumentAIOCR ocr)
+        {
+            return ocr.Predict(Invoice, out _)[0].boxes;
+        }
+
+        [Fact]
+        public void ABoxOutlivesItsResult()
+        {
+            var ocr = NewOCR();
+            int[] box = FirstBox(ocr);
+            int[] copy = (int[])box.Clone();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(copy, box);
             ocr.Release();
         }
 

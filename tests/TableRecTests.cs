@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Xunit;
 using static ComDocumentAIKit.ComDocumentAIResult;
 using static ComDocumentAIKit.ComDocumentAITableRec;
@@ -83,6 +86,27 @@ namespace ComDocumentAIKit.Tests
             table = Assert.Single(tables.Predict(Ruled, false, false, TableType.STANDARD, out err));
             Assert.Equal(new[] { 0, 0, 639, 419 }, table.bound);
             Assert.Equal(new[] { 3, 2 }, new[] { table.row_count, table.col_count });
+            tables.Release();
+        }
+
+        /// <summary>The bound and the cells of a table whose result is dropped, with a list set to null.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Tuple<int[], List<Tuple<int[], int[], string>>> KeptParts(ComDocumentAITableRec tables)
+        {
+            var table = tables.Predict(Ruled, true, true, TableType.STANDARD, out _)[0];
+            table.height_of_rows = null;
+            return Tuple.Create(table.bound, table.cells);
+        }
+
+        [Fact]
+        public void TheBoundAndCellsOutliveTheirResult()
+        {
+            var tables = new ComDocumentAITableRec(TestFiles.Model, true, true);
+            var kept = KeptParts(tables);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(new[] { 39, 99, 561, 371 }, kept.Item1);
+            Assert.Equal(Words, kept.Item2.Select(c => c.Item3));
             tables.Release();
         }
 

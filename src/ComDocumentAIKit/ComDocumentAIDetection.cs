@@ -62,7 +62,7 @@ namespace ComDocumentAIKit
         {
             // Both models are created from the same model path; each failure is handled on its
             // own, so one detector can work while the other stays IntPtr.Zero.
-            err_ = (ComDocumentAIResult.ErrorCode)detection_layout_analysis_create(Encoding.UTF8.GetBytes(model), out model_layout_analysis);
+            err_ = (ComDocumentAIResult.ErrorCode)detection_layout_analysis_create(Encoding.UTF8.GetBytes(model + "\0"), out model_layout_analysis);
             if (err_ != ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 model_layout_analysis = IntPtr.Zero;
@@ -71,7 +71,7 @@ namespace ComDocumentAIKit
 
             // err_ ends up holding only the stamp model's result, so a layout failure is not
             // visible in err_ when the stamp model succeeds.
-            err_ = (ComDocumentAIResult.ErrorCode)detection_seal_create(Encoding.UTF8.GetBytes(model), out model_stamp_detection);
+            err_ = (ComDocumentAIResult.ErrorCode)detection_seal_create(Encoding.UTF8.GetBytes(model + "\0"), out model_stamp_detection);
             if (err_ != ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 model_stamp_detection = IntPtr.Zero;

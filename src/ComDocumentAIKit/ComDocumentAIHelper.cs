@@ -172,7 +172,7 @@ namespace ComDocumentAIKit
             // The native call writes into a 4096-character buffer; the StringBuilder capacity sets
             // how much it can hold.
             StringBuilder info = new StringBuilder(1024*4);
-            err = (ComDocumentAIResult.ErrorCode)sdk_get_model_info(Encoding.UTF8.GetBytes(model_path), info);
+            err = (ComDocumentAIResult.ErrorCode)sdk_get_model_info(Encoding.UTF8.GetBytes(model_path + "\0"), info);
             if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 result = info.ToString();

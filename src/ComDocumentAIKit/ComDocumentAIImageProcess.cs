@@ -40,7 +40,7 @@ namespace ComDocumentAIKit
         /// </summary>
         public ComDocumentAIImageProcess(string model)
         {
-            err_ = (ComDocumentAIResult.ErrorCode)sdk_image_magic_color_create(Encoding.UTF8.GetBytes(model), out detPtr_);
+            err_ = (ComDocumentAIResult.ErrorCode)sdk_image_magic_color_create(Encoding.UTF8.GetBytes(model + "\0"), out detPtr_);
             if (err_ != ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 detPtr_ = IntPtr.Zero;
@@ -48,7 +48,7 @@ namespace ComDocumentAIKit
             }
             // err_ is overwritten here, so a magic-colour failure is visible only through its log
             // line and the zeroed detPtr_.
-            err_ = (ComDocumentAIResult.ErrorCode)sdk_image_dewarp_create(Encoding.UTF8.GetBytes(model), out dwpPtr_);
+            err_ = (ComDocumentAIResult.ErrorCode)sdk_image_dewarp_create(Encoding.UTF8.GetBytes(model + "\0"), out dwpPtr_);
             if (err_ != ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 dwpPtr_ = IntPtr.Zero;
@@ -95,6 +95,7 @@ namespace ComDocumentAIKit
                 {
                     save_image(ref rst, output_path);
                 }
+                ReleaseData(ref rst);
             }
             else
             {
@@ -137,7 +138,7 @@ namespace ComDocumentAIKit
                 {
                     bgr = Array.Empty<byte>();
                 }
-
+                ReleaseData(ref rst);
             }
             else
             {
@@ -168,6 +169,7 @@ namespace ComDocumentAIKit
                 {
                     save_image(ref rst, output_path);
                 }
+                ReleaseData(ref rst);
             }
             else
             {
@@ -205,6 +207,7 @@ namespace ComDocumentAIKit
                 {
                     bgr = Array.Empty<byte>();
                 }
+                ReleaseData(ref rst);
             }
             else
             {
@@ -236,6 +239,7 @@ namespace ComDocumentAIKit
                 {
                     save_image(ref rst.image, output_path);
                 }
+                ReleaseData(ref rst.image);
             }
             else
             {
@@ -273,7 +277,7 @@ namespace ComDocumentAIKit
                 {
                     bgr = Array.Empty<byte>();
                 }
-
+                ReleaseData(ref rst.image);
             }
             else
             {
@@ -300,6 +304,7 @@ namespace ComDocumentAIKit
                 {
                     save_image(ref rst.image, output_path);
                 }
+                ReleaseData(ref rst.image);
             }
             else
             { 
@@ -333,6 +338,7 @@ namespace ComDocumentAIKit
                     bgr = new byte[rst.image.width * rst.image.height * PixelSize(rst.image.format)];
                     Marshal.Copy(rst.image.data, bgr, 0, bgr.Length);
                 }
+                ReleaseData(ref rst.image);
             }
             else
             {
@@ -364,6 +370,7 @@ namespace ComDocumentAIKit
                 {
                     save_image(ref gray, output_path);
                 }
+                ReleaseData(ref gray);
             }
             else
             {
@@ -398,6 +405,7 @@ namespace ComDocumentAIKit
                     bgr = new byte[gray.width * gray.height * PixelSize(gray.format)];
                     Marshal.Copy(gray.data, bgr, 0, bgr.Length);
                 }
+                ReleaseData(ref gray);
             }
             else
             {
@@ -426,6 +434,7 @@ namespace ComDocumentAIKit
                 {
                     save_image(ref gray, output_path);
                 }
+                ReleaseData(ref gray);
             }
             else
             {
@@ -458,6 +467,7 @@ namespace ComDocumentAIKit
                     bgr = new byte[gray.width * gray.height * PixelSize(gray.format)];
                     Marshal.Copy(gray.data, bgr, 0, bgr.Length);
                 }
+                ReleaseData(ref gray);
             }
             else
             {

@@ -43,7 +43,7 @@ namespace ComDocumentAIKit
         /// </summary>
         public ComDocumentAIOCR(string model, Language language)
         {
-            err_ = (ComDocumentAIResult.ErrorCode)sdk_ocr_ocr_create(Encoding.UTF8.GetBytes(model), out detPtr_, language);
+            err_ = (ComDocumentAIResult.ErrorCode)sdk_ocr_ocr_create(Encoding.UTF8.GetBytes(model + "\0"), out detPtr_, language);
             if (err_ != ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 detPtr_ = IntPtr.Zero;

@@ -113,12 +113,10 @@ namespace ComDocumentAIKit
             }
 
             /// <summary>
-            /// The finalizer zeroes and drops the box array. It runs at an unpredictable time on
-            /// the finalizer thread.
+            /// The finalizer drops the box array without clearing it, as a caller may still hold it.
             /// </summary>
             ~DetectionResult() {
                 if (boxes != null) {
-                    Array.Clear(boxes, 0, boxes.Length);
                     boxes = null;
                 }
             }
@@ -194,7 +192,6 @@ namespace ComDocumentAIKit
             }
             ~OCRResult() {
                 if (boxes != null) {
-                    Array.Clear(boxes, 0, boxes.Length);
                     boxes = null;
                 }
             }
@@ -392,8 +389,7 @@ namespace ComDocumentAIKit
                 private set { _ret = value; }
             }
             /// <summary>
-            /// Every collection starts non-null and empty. The finalizer depends on this, because
-            /// it calls Clear without checking for null.
+            /// Every collection starts non-null and empty.
             /// </summary>
             public TableRecResult() {
                 bound = new int[4];
@@ -406,24 +402,18 @@ namespace ComDocumentAIKit
                 // The default status is PROCESS_INVALID_TABLE.
                 ret = PROCESSCODE.PROCESS_INVALID_TABLE;
             }
+            /// <summary>
+            /// Drops the collections without clearing them, as a caller may still hold them.
+            /// </summary>
             ~TableRecResult() {
                 if (bound != null) {
-                    Array.Clear(bound, 0, bound.Length);
                     bound = null;
                 }
-                // Throws NullReferenceException if a caller has set any of these lists to null.
-                // Only bound is checked for null.
-                height_of_rows.Clear();
                 height_of_rows = null;
-                width_of_cols.Clear();
                 width_of_cols = null;
-                horizon_lines.Clear();
                 horizon_lines = null;
-                vertical_lines.Clear();
                 vertical_lines = null;
-                cells.Clear();
                 cells = null;
-                cells_text.Clear();
                 cells_text = null;
             }
             public override string ToString() {

@@ -65,8 +65,8 @@ namespace ComDocumentAIKit
         /// <param name="language">If you do not know the type of language in the image, please fill in Language.UNKNOWN</param>
         public ComDocumentAITableRec(string model,bool enable_table_detection,bool enable_ocr_rec,Language language = Language.UNKNOWN)
         {
-            // The path is encoded as UTF-8 so that non-ASCII paths reach the engine as bytes.
-            err_ = (ErrorCode)sdk_table_rec_create(Encoding.UTF8.GetBytes(model),out inst_, enable_table_detection,enable_ocr_rec,language);
+            // The path is encoded as zero-terminated UTF-8 so that non-ASCII paths reach the engine as bytes.
+            err_ = (ErrorCode)sdk_table_rec_create(Encoding.UTF8.GetBytes(model + "\0"),out inst_, enable_table_detection,enable_ocr_rec,language);
             // Creation never throws. On failure the handle is reset to zero, so Predict and
             // Release treat the object as invalid, and the caller must check the warning or the
             // error code.
