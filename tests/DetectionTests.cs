@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Xunit;
 using static ComDocumentAIKit.ComDocumentAIResult;
 
@@ -31,21 +29,11 @@ namespace ComDocumentAIKit.Tests
             detection.Release();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static float[] FirstBox(ComDocumentAIDetection detection)
-        {
-            return detection.LayoutAnalysis(Page, out _)[0].boxes;
-        }
-
         [Fact]
         public void ABoxOutlivesItsResult()
         {
             var detection = new ComDocumentAIDetection(TestFiles.Model);
-            float[] box = FirstBox(detection);
-            float[] copy = (float[])box.Clone();
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            Assert.Equal(copy, box);
+            TestFiles.AssertKeptAfterCollection(() => detection.LayoutAnalysis(Page, out _)[0].boxes);
             detection.Release();
         }
 

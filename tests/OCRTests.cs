@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Xunit;
 using static ComDocumentAIKit.ComDocumentAIResult;
 
@@ -36,21 +34,11 @@ namespace ComDocumentAIKit.Tests
             ocr.Release();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static int[] FirstBox(ComDocumentAIOCR ocr)
-        {
-            return ocr.Predict(Invoice, out _)[0].boxes;
-        }
-
         [Fact]
         public void ABoxOutlivesItsResult()
         {
             var ocr = NewOCR();
-            int[] box = FirstBox(ocr);
-            int[] copy = (int[])box.Clone();
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            Assert.Equal(copy, box);
+            TestFiles.AssertKeptAfterCollection(() => ocr.Predict(Invoice, out _)[0].boxes);
             ocr.Release();
         }
 

@@ -27,6 +27,16 @@ namespace ComDocumentAIKit.Tests
             return path;
         }
 
+        /// <summary>Takes an array from a result that is then dropped, and checks that collecting the result leaves the array as it was.</summary>
+        internal static void AssertKeptAfterCollection<T>(Func<T[]> take)
+        {
+            T[] kept = take();
+            T[] copy = (T[])kept.Clone();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(copy, kept);
+        }
+
         internal static readonly string Missing = Path.Combine(AppContext.BaseDirectory, "data", "missing.png");
     }
 }
