@@ -84,7 +84,7 @@ namespace ComDocumentAIKit
             // instead of a native call with a null model.
             if (model_layout_analysis == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.DetectionResult>();
             }
@@ -133,7 +133,7 @@ namespace ComDocumentAIKit
         {
             if (model_layout_analysis == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.DetectionResult>();
             }
@@ -163,7 +163,7 @@ namespace ComDocumentAIKit
         {
             if (model_stamp_detection == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.DetectionResult>();
             }
@@ -194,7 +194,7 @@ namespace ComDocumentAIKit
         {
             if (model_stamp_detection == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.DetectionResult>();
             }

@@ -80,7 +80,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
@@ -115,7 +115,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
@@ -156,7 +156,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
@@ -186,7 +186,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
@@ -226,7 +226,7 @@ namespace ComDocumentAIKit
         {
             if (dwpPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
@@ -256,7 +256,7 @@ namespace ComDocumentAIKit
         {
             if (dwpPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
@@ -291,7 +291,7 @@ namespace ComDocumentAIKit
         {
             if (dwpPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
@@ -321,7 +321,7 @@ namespace ComDocumentAIKit
         {
             if (dwpPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
@@ -356,7 +356,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
@@ -387,7 +387,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }
@@ -422,7 +422,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 return ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
             }
             int err;
@@ -450,7 +450,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return Array.Empty<byte>();
             }

@@ -76,7 +76,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
@@ -113,7 +113,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
@@ -146,7 +146,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
@@ -179,7 +179,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
@@ -211,7 +211,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }
@@ -252,7 +252,7 @@ namespace ComDocumentAIKit
         {
             if (detPtr_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ComDocumentAIResult.ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<ComDocumentAIResult.OCRResult>();
             }

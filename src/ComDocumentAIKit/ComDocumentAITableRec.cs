@@ -119,7 +119,7 @@ namespace ComDocumentAIKit
             // e_MODEL_FUNCTION_UNSUPPORTED.
             if (inst_== IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<TableRecResult>();
             }
@@ -164,7 +164,7 @@ namespace ComDocumentAIKit
             // e_MODEL_FUNCTION_UNSUPPORTED.
             if (inst_ == IntPtr.Zero)
             {
-                Logger.Logger.Instance().Info("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
+                Logger.Logger.Instance().Error("Invalid object, cannot use this function, please instantiate this object correctly", new Exception());
                 err = ErrorCode.e_MODEL_FUNCTION_UNSUPPORTED;
                 return new List<TableRecResult>();
             }

@@ -47,10 +47,9 @@ namespace Logger
         }
 
         /// <summary>
-        /// Printed with an error tag although named Info; the exception text follows the message
-        /// directly.
+        /// Printed with an error tag; the exception text follows the message directly.
         /// </summary>
-        internal void Info(String info, Exception e)
+        internal void Error(String info, Exception e)
         {
             if (debug)
             {
