@@ -85,13 +85,13 @@ namespace ComDocumentAIKit
             }
             int err;
             SDK_Data_ImageData image = LoadData(image_path, out err);
-            if (err == 0)
+            if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 SDK_Data_ImageData rst;
                 // Reached only when the image loaded. On a load failure the load code itself is
                 // returned.
                 err = sdk_image_magic_color_infer(ref detPtr_, ref image, out rst);
-                if (err == 0 && output_path.Length > 0)
+                if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS && output_path.Length > 0)
                 {
                     save_image(ref rst, output_path);
                 }
@@ -123,11 +123,11 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 SDK_Data_ImageData rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_image_magic_color_infer(ref detPtr_, ref image, out rst);
-                if (err == 0)
+                if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
                 {
                     // The copy length is width*height times the bytes of a pixel. For example,
                     // a 640x480 BGR result copies 921600 bytes starting at rst.data.
@@ -161,11 +161,11 @@ namespace ComDocumentAIKit
             }
             int err;
             SDK_Data_ImageData image = LoadData(data, data.Length, out err);
-            if (err == 0)
+            if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 SDK_Data_ImageData rst;
                 err = sdk_image_magic_color_infer(ref detPtr_, ref image, out rst);
-                if (err == 0 && output_path.Length > 0)
+                if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS && output_path.Length > 0)
                 {
                     save_image(ref rst, output_path);
                 }
@@ -194,11 +194,11 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 SDK_Data_ImageData rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_image_magic_color_infer(ref detPtr_, ref image, out rst);
-                if (err == 0)
+                if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
                 {
                     bgr = new byte[rst.width * rst.height * PixelSize(rst.format)];
                     Marshal.Copy(rst.data, bgr, 0, bgr.Length);
@@ -231,11 +231,11 @@ namespace ComDocumentAIKit
             }
             int err;
             SDK_Data_ImageData image = LoadData(image_path, out err);
-            if (err == 0)
+            if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 SDK_Data_Region rst;
                 err = sdk_image_dewarp_infer(ref dwpPtr_, ref image, out rst);
-                if (err == 0 && output_path.Length > 0)
+                if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS && output_path.Length > 0)
                 {
                     save_image(ref rst.image, output_path);
                 }
@@ -264,11 +264,11 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 SDK_Data_Region rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_image_dewarp_infer(ref dwpPtr_, ref image, out rst);
-                if (err == 0)
+                if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
                 {
                     bgr = new byte[rst.image.width * rst.image.height * PixelSize(rst.image.format)];
                     Marshal.Copy(rst.image.data, bgr, 0, bgr.Length);
@@ -296,11 +296,11 @@ namespace ComDocumentAIKit
             }
             int err;
             SDK_Data_ImageData image = LoadData(data, data.Length, out err);
-            if (err == 0)
+            if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 SDK_Data_Region rst;
                 err = sdk_image_dewarp_infer(ref dwpPtr_, ref image, out rst);
-                if (err == 0 && output_path.Length > 0)
+                if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS && output_path.Length > 0)
                 {
                     save_image(ref rst.image, output_path);
                 }
@@ -329,11 +329,11 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 SDK_Data_Region rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_image_dewarp_infer(ref dwpPtr_, ref image, out rst);
-                if (err == 0)
+                if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
                 {
                     bgr = new byte[rst.image.width * rst.image.height * PixelSize(rst.image.format)];
                     Marshal.Copy(rst.image.data, bgr, 0, bgr.Length);
@@ -361,12 +361,12 @@ namespace ComDocumentAIKit
             }
             int err;
             SDK_Data_ImageData image = LoadData(image_path, out err);
-            if (err == 0)
+            if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 // err is reused, so the conversion code replaces the load code in what is
                 // returned.
                 SDK_Data_ImageData gray = gray_scale_tranform(ref image, out err);
-                if (err == 0 && output_path.Length > 0)
+                if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS && output_path.Length > 0)
                 {
                     save_image(ref gray, output_path);
                 }
@@ -395,12 +395,12 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 // io is reused for the conversion result before being copied into err.
                 SDK_Data_ImageData gray = gray_scale_tranform(ref image, out io);
                 err = (ComDocumentAIResult.ErrorCode)io;
-                if (err == 0)
+                if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
                 {
                     bgr = new byte[gray.width * gray.height * PixelSize(gray.format)];
                     Marshal.Copy(gray.data, bgr, 0, bgr.Length);
@@ -427,10 +427,10 @@ namespace ComDocumentAIKit
             }
             int err;
             SDK_Data_ImageData image = LoadData(data, data.Length, out err);
-            if (err == 0)
+            if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 SDK_Data_ImageData gray = gray_scale_tranform(ref image, out err);
-                if (err == 0 && output_path.Length > 0)
+                if (err == (int)ComDocumentAIResult.ErrorCode.e_SUCCESS && output_path.Length > 0)
                 {
                     save_image(ref gray, output_path);
                 }
@@ -458,11 +458,11 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 SDK_Data_ImageData gray = gray_scale_tranform(ref image, out io);
                 err = (ComDocumentAIResult.ErrorCode)io;
-                if (err == 0)
+                if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
                 {
                     bgr = new byte[gray.width * gray.height * PixelSize(gray.format)];
                     Marshal.Copy(gray.data, bgr, 0, bgr.Length);

@@ -84,7 +84,7 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 IntPtr det_rst;
                 IntPtr rec_rst;
@@ -121,7 +121,7 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 IntPtr det_rst;
                 IntPtr rec_rst;
@@ -154,7 +154,7 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 IntPtr det_rst;
                 IntPtr rec_rst = IntPtr.Zero;
@@ -187,7 +187,7 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 IntPtr det_rst;
                 IntPtr rec_rst = IntPtr.Zero;
@@ -219,11 +219,11 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(image_path, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 RecResult sub_rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_ocr_rec_infer(ref detPtr_, ref image, out sub_rst);
-                if (err == 0)
+                if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
                 {
                     ComDocumentAIResult.OCRResult iterm = new ComDocumentAIResult.OCRResult();
                     // The text is converted to a managed string here, while sub_rst is still in
@@ -260,11 +260,11 @@ namespace ComDocumentAIKit
             int io;
             SDK_Data_ImageData image = LoadData(data, data.Length, out io);
             err = (ComDocumentAIResult.ErrorCode)io;
-            if (err == 0)
+            if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
             {
                 RecResult sub_rst;
                 err = (ComDocumentAIResult.ErrorCode)sdk_ocr_rec_infer(ref detPtr_, ref image, out sub_rst);
-                if (err == 0)
+                if (err == ComDocumentAIResult.ErrorCode.e_SUCCESS)
                 {
                     ComDocumentAIResult.OCRResult iterm = new ComDocumentAIResult.OCRResult();
                     iterm.text = ConvertIntPtrUTF8ToString(sub_rst.Text);
