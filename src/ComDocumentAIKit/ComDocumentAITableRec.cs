@@ -136,7 +136,7 @@ namespace ComDocumentAIKit
                 if(err == ErrorCode.e_SUCCESS)
                 {
                     // The native results must be converted before they are released. The release
-                    // step frees the memory that GetTableRecResult reads from.
+                    // step frees the memory that ParseTableResults reads from.
                     res = ResultConverter.ParseTableResults(results, num);
                     sdk_table_rec_release_result(ref results,num);
                 }

@@ -126,10 +126,10 @@ namespace DocumentAI_Windows_NetFramework
             return Det_results;
         }
 
-        internal static List<ComDocumentAIResult.TableRecResult> ParseTableResults(IntPtr DBPtr, int RowCount)
+        internal static List<ComDocumentAIResult.TableRecResult> ParseTableResults(IntPtr TableResultPtr, int RowCount)
         {
             var TR_results = new List<ComDocumentAIResult.TableRecResult>();
-            if (DBPtr != IntPtr.Zero)
+            if (TableResultPtr != IntPtr.Zero)
             {
                 // This pre-fill is overwritten by the marshalled structs in the next loop.
                 var resultData_TR = new TableResult[RowCount];
@@ -140,7 +140,7 @@ namespace DocumentAI_Windows_NetFramework
                 for (var i = 0; i < RowCount; i++)
                 {
                     var tr_result = new ComDocumentAIResult.TableRecResult();
-                    resultData_TR[i] = ((TableResult)(Marshal.PtrToStructure((IntPtr)(DBPtr.ToInt64() + (i * Marshal.SizeOf(typeof(TableResult)))),
+                    resultData_TR[i] = ((TableResult)(Marshal.PtrToStructure((IntPtr)(TableResultPtr.ToInt64() + (i * Marshal.SizeOf(typeof(TableResult)))),
                         typeof(TableResult))));
                     tr_result.bound = new[] { resultData_TR[i].Bound.Left, resultData_TR[i].Bound.Top,
                          resultData_TR[i].Bound.Right, resultData_TR[i].Bound.Bottom };
